@@ -35,9 +35,7 @@ namespace AppDownloaderConfigUpdater
         private static void Main()
         {
             var appDownloaderConfigFilePath = GetAppDownloaderConfigFilePath();
-            // The ResultCode returned here is discarded, so the process exits with 0 even when the
-            // update fails.
-            UpdaterLogic.UpdateConfig(appDownloaderConfigFilePath);
+            Environment.Exit((int) UpdaterLogic.UpdateConfig(appDownloaderConfigFilePath));
         }
     }
 }

@@ -87,10 +87,10 @@ namespace PatchUtils
 				FileAttributes attr = newFile.Attributes;
 				bool result = true;
 
-				// A missing old file, a size change or a set Archive flag sends the file on;
-				// result records whether the size differed so the byte compare runs only when
-				// sizes match.
-				if (!File.Exists(previousVersionFileName) || (result = newFile.Length != previousFile.Length) || ((attr & FileAttributes.Archive) != 0))
+				// A missing old file, a size change or a set Archive flag sends the file on, and so
+				// does any file outside Windows, whose file systems keep no Archive flag; result
+				// records whether the size differed so the byte compare runs only when sizes match.
+				if (!File.Exists(previousVersionFileName) || (result = newFile.Length != previousFile.Length) || ((attr & FileAttributes.Archive) != 0) || Environment.OSVersion.Platform != PlatformID.Win32NT)
 				{
 					if (result || !IsEquals(newFile, previousFile))
 					{
