@@ -10,10 +10,7 @@ using PatchManager.Core;
 using PatchManager.Core.DbUpdater;
 using PatchManager.Core.DbUpdater.SerializationContainers;
 using PatchManager.Properties;
-using PatchUtils.Utils.Diagnostics;
-using PatchUtils.Utils.ExceptionHandling;
 using PatchUtils.WinUI.InfoBox;
-using PatchUtils.WinUI.Utils;
 
 namespace PatchManager
 {

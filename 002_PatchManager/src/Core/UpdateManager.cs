@@ -192,9 +192,8 @@ namespace PatchManager.Core
                                 reportTemplateUpdater.GetTotalUpdatesCount();
                             break;
                     }
-                    // The applied counter is never reset, so a second run on the same instance
-                    // reports progress continuing from the previous run.
                     this.TotalUpdatesCount = count;
+                    this._appliedUpdatesCount = 0;
 
                     // Запускаем процесс обновления
                     if (mode == UpdateMode.All || mode == UpdateMode.Plugins)

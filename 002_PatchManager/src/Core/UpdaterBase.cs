@@ -117,9 +117,9 @@ namespace PatchManager.Core
         protected static bool IsNtSystem()
         {
             Version osVersion = Environment.OSVersion.Version;
-            // Major version 5 and above passes; older systems skip the administrator and
-            // access-rights steps.
-            return osVersion.Major >= Windows2000MajorVersion;
+            // Windows NT of major version 5 and above passes; older systems and other platforms
+            // skip the administrator and access-rights steps.
+            return Environment.OSVersion.Platform == PlatformID.Win32NT && osVersion.Major >= Windows2000MajorVersion;
         }
 
         /// <summary>

@@ -108,6 +108,7 @@ namespace PatchManager.Core.DbUpdater.SerializationContainers
 			{
 				command.Transaction = transaction;
 				command.CommandText = CommandFactory.GetSelectAllItemsIdentityCommandText( databaseVersion );
+				command.Parameters.Add( new SerializedDbParam( "TemplateName", ReportTemplateName ).ConvertToDbParam( command ) );
 
 				using( var reader = command.ExecuteReader() )
 				{

@@ -119,7 +119,7 @@ namespace PatchManager.Core.DbUpdater.SerializationContainers
             var deleteCmds = Commands.FindAll(cmd => cmd.Action == SyncronizeAction.Delete);
             AnalyzeCommandsActions(allTempales, connection, transaction);
 
-            var infsertOrUpdateCmds = allTempales.FindAll(c => c.Action == SyncronizeAction.Nope || c.Action == SyncronizeAction.Update);
+            var infsertOrUpdateCmds = allTempales.FindAll(c => c.Action == SyncronizeAction.Insert || c.Action == SyncronizeAction.Update);
 
             ExecuteInsertOrUpdateCommands(connection, transaction, infsertOrUpdateCmds);
             ExecuteDeleteOtherTablesCommands(connection, transaction, deleteCmds);
@@ -139,6 +139,7 @@ namespace PatchManager.Core.DbUpdater.SerializationContainers
                 using (var command = SerializedDbCommandBuilder.GetDbCommand(connection, tableAndCommandPair))
                 {
                     command.Transaction = transaction;
+                    command.Parameters.Add(new SerializedDbParam("TemplateName", TemplateName).ConvertToDbParam(command));
                     command.ExecuteNonQuery();
                 }
             }
@@ -156,7 +157,7 @@ namespace PatchManager.Core.DbUpdater.SerializationContainers
                                              })
                     .Select(a => GetSyncronizeActions(a.sCommands, connection, transaction, a.tableName)))
             {
-                foreach (var action in actionsWithRecordsIdenity.FindAll(action => action.Action == SyncronizeAction.Nope || action.Action == SyncronizeAction.Update))
+                foreach (var action in actionsWithRecordsIdenity.FindAll(action => action.Action == SyncronizeAction.Insert || action.Action == SyncronizeAction.Update))
                 {
                     using (var command = action.GetDbCommand(connection))
                     {
