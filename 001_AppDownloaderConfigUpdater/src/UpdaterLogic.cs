@@ -10,9 +10,9 @@ namespace AppDownloaderConfigUpdater
         {
             try
             {
-                // Logs go under the Templates special folder despite the variable name, in an
-                // AppDownloaderConfigUpdater subfolder.
-                var appDataFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.Templates);
+                // Logs go under the application data folder, in an AppDownloaderConfigUpdater
+                // subfolder.
+                var appDataFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 var loggingFolderPath = Path.Combine(appDataFolderPath, "AppDownloaderConfigUpdater");
                 if (Directory.Exists(loggingFolderPath) == false)
                 {
