@@ -52,7 +52,7 @@ namespace Tests
             Write(Path.Combine(Dir("old"), "gone", "inner.txt"), new byte[] { 6 });
             Directory.CreateDirectory(Dir("package"));
 
-            DirectoryPatcher.Instance.CreatePatchPackage(Dir("new") + "/", Dir("old") + "/", Dir("package") + "/", null);
+            DirectoryPatcher.Instance.CreatePatchPackage(Dir("new"), Dir("old"), Dir("package"), null);
             return Dir("package");
         }
 
@@ -67,7 +67,7 @@ namespace Tests
         /// <summary>
         /// One flow, since the patcher keeps the obsolete folders of every apply in its process:
         /// a rollback must bring the old files back, and the commit of the same package must give
-        /// the new folder.
+        /// the new folder. Folder paths may end with a separator or not.
         /// </summary>
         [Fact]
         public void ResumeRestoresTheOldFolderAndClearBackupFilesCommitsTheNewOne()
@@ -82,7 +82,7 @@ namespace Tests
             DirectoryPatcher.Instance.ResumePatchPackage(Dir("old"));
             Assert.Equal(before, Snapshot(Dir("old")));
 
-            DirectoryPatcher.Instance.ApplyPatchPackage(Dir("old"), package);
+            DirectoryPatcher.Instance.ApplyPatchPackage(Dir("old") + "/", package + "/");
             DirectoryPatcher.Instance.ClearBackupFiles(Dir("old"));
             Assert.Equal(Snapshot(Dir("new")), Snapshot(Dir("old")));
             Assert.False(Directory.Exists(Path.Combine(Dir("old"), "gone")));
@@ -95,6 +95,18 @@ namespace Tests
             Write(Path.Combine(Dir("package"), "big.bin.dp_patch"), RandomBytes(64));
 
             Assert.ThrowsAny<Exception>(() => DirectoryPatcher.Instance.ApplyPatchPackage(Dir("old"), Dir("package")));
+        }
+
+        [Fact]
+        public void PatchThatCannotBeWrittenIsRefused()
+        {
+            Write(Path.Combine(Dir("old"), "big.bin"), RandomBytes(5000));
+            Write(Path.Combine(Dir("new"), "big.bin"), RandomBytes(5000));
+            Directory.CreateDirectory(Dir("package"));
+            // The disk is full where the binary diff goes.
+            Assert.Equal(0, TestHelper.Run("ln", "-s /dev/full \"" + Path.Combine(Dir("package"), "big.bin.dp_patch") + "\"", _root));
+
+            Assert.ThrowsAny<Exception>(() => DirectoryPatcher.Instance.CreatePatchPackage(Dir("new") + "/", Dir("old") + "/", Dir("package") + "/", null));
         }
     }
 }

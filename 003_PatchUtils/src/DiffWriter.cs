@@ -66,8 +66,9 @@ namespace PatchUtils
             }
             catch (Exception e)
             {
-                // Only checked when WriteBuf runs next. After a failure the pipe reader stops
-                // draining, so later writes rely on AsyncStreams.Exception not being set.
+                // Checked when WriteBuf runs next and after Close joins the thread. After a failure
+                // the pipe reader stops draining, so later writes rely on AsyncStreams.Exception not
+                // being set.
                 _writeException = e;
             }
 
@@ -105,12 +106,12 @@ namespace PatchUtils
         public void Flush()
         {
             WriteBuf();
-            _writer.Flush();
+            _writer?.Flush();
         }
 
         /// <summary>
         /// Closing the writer closes the pipe's write side, which lets the save thread finish
-        /// before Join.
+        /// before Join; a failure of the save thread is thrown after it.
         /// </summary>
         public void Close()
         {
@@ -122,6 +123,7 @@ namespace PatchUtils
             }
 
             _thread.Join();
+            if (_writeException != null) throw new Exception("Write error.", _writeException);
         }
 
         /// <summary>

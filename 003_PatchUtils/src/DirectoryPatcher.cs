@@ -42,7 +42,11 @@ namespace PatchUtils
 				throw new ArgumentNullException("destFileName");
 			
 			if (File.Exists(destFileName))
+			{
+				// A read-only file refuses deletion, so its attributes are cleared first.
+				File.SetAttributes(destFileName, FileAttributes.Normal);
 				File.Delete(destFileName);
+			}
 			File.Move(sourceFileName, destFileName);
 		}
 
@@ -204,7 +208,9 @@ namespace PatchUtils
 				if (isPatch)
 				{
 					// The copy kept as .dp_backup is both the diff source and what
-					// ResumePatchPackage restores.
+					// ResumePatchPackage restores. A read-only target is made writable first, so that
+					// neither it nor its backup refuses deletion.
+					File.SetAttributes(destinationFullName, File.GetAttributes(destinationFullName) & ~FileAttributes.ReadOnly);
 					File.Copy(destinationFullName, backupFullName, true);
 					try { File.Delete(destinationFullName); }
 					catch { if (File.Exists(backupFullName)) File.Delete(backupFullName); throw; }
@@ -310,6 +316,9 @@ namespace PatchUtils
 			{
 				if (file.Extension == BackupFileExtention || file.Extension == ObsoleteFileExtention)
 				{
+					// An obsolete copy of a read-only file refuses deletion until its attributes
+					// are cleared.
+					file.Attributes = FileAttributes.Normal;
 					file.Delete();
 				}
 				if (file.Extension == NewFileExtention)
@@ -382,11 +391,10 @@ namespace PatchUtils
 		{
 			try
 			{
-				// GetDirectoryName drops the last segment unless the path ends with a separator,
-				// so callers pass folder paths ending in one.
-				_newVersionDir = Path.GetDirectoryName(new DirectoryInfo(newVersionDir).FullName);
-				_previousVersionDir = Path.GetDirectoryName(new DirectoryInfo(previousVersionDir).FullName);
-				_patchDir = Path.GetDirectoryName(new DirectoryInfo(patchDir).FullName);
+				// Trailing separators are trimmed, so folder paths may be given with or without one.
+				_newVersionDir = new DirectoryInfo(newVersionDir).FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+				_previousVersionDir = new DirectoryInfo(previousVersionDir).FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+				_patchDir = new DirectoryInfo(patchDir).FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 				_diffCallback = diffCallback;
 
 				FileScanner scanner = new FileScanner();
@@ -408,8 +416,8 @@ namespace PatchUtils
 		public void ApplyPatchPackage(string previousVersionDir, string patchDir)
 		{
 			FileScanner scanner = new FileScanner();
-			_previousVersionDir = new DirectoryInfo(previousVersionDir).FullName;
-			_patchDir = new DirectoryInfo(patchDir).FullName;
+			_previousVersionDir = new DirectoryInfo(previousVersionDir).FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+			_patchDir = new DirectoryInfo(patchDir).FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 			scanner.Start(_patchDir, ApplyFilePatch);
 		}
 

@@ -31,14 +31,6 @@ namespace MakePatch
 			}
 		}
 
-		/// <summary>
-		/// CreatePatchPackage wants folder paths that end with a separator.
-		/// </summary>
-		private static string AsFolderPath(string path)
-		{
-			return path.EndsWith("/") || path.EndsWith("\\") ? path : path + Path.DirectorySeparatorChar;
-		}
-
 		private static int Main(string[] args)
 		{
 			if (args.Length != 3)
@@ -47,7 +39,7 @@ namespace MakePatch
 				return 1;
 			}
 			Directory.CreateDirectory(args[2]);
-			DirectoryPatcher.Instance.CreatePatchPackage(AsFolderPath(args[0]), AsFolderPath(args[1]), AsFolderPath(args[2]), new ConsoleDiffCallback());
+			DirectoryPatcher.Instance.CreatePatchPackage(args[0], args[1], args[2], new ConsoleDiffCallback());
 			return 0;
 		}
 	}

@@ -34,7 +34,7 @@ namespace PatchUtils.AsyncStream
                 _asyncStreams.ReadEvent.WaitOne();
                 if (_asyncStreams.Exception != null)
                 {
-                    return (_isClosed = true);
+                    return !(_isClosed = true);
                 }
             }
             _currStream = (MemoryStream) _streamsQueue.Dequeue();

@@ -38,12 +38,12 @@ namespace PatchUtils.Core
                 }
                 else
                 {
-                    // Turns a ';'-separated wildcard list into one regex. For example "*.tmp;
-                    // a?.log" becomes "(.*?\.tmp|a.\.log)". The pattern is not anchored, so it
-                    // matches anywhere in the name.
+                    // Turns a ';'-separated wildcard list into one regex; other characters match
+                    // themselves. For example "*.tmp; a?.log" becomes "(.*?\.tmp|a.\.log)". The
+                    // pattern is not anchored, so it matches anywhere in the name.
                     value = new Regex(@"\s*;\s*").Replace(value.Trim().ToLower(), ";");
-                    value = "(" + value.Replace("\\", "\\\\").Replace(".", "\\.").Replace("?", ".")
-                                .Replace("*", ".*?").Replace(";", "|") + ")";
+                    value = "(" + Regex.Escape(value).Replace("\\?", ".")
+                                .Replace("\\*", ".*?").Replace(";", "|") + ")";
                     _filterRx = new Regex(value, RegexOptions.Compiled);
                 }
             }

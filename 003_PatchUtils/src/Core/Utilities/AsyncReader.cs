@@ -58,12 +58,15 @@ namespace PatchUtils.Core.Utilities
 
         /// <summary>
         /// Throws the reader thread's failure without joining. Otherwise waits for the thread to
-        /// finish.
+        /// finish; a thread still running, because the caller stopped reading early, is woken by
+        /// failing the pipe.
         /// </summary>
         public void Dispose()
         {
             if (_asyncStreams.Exception != null)
                 throw new Exception("AsyncReader failed. Error: " + _asyncStreams.Exception.Message, _asyncStreams.Exception);
+            if (_thread.IsAlive)
+                _asyncStreams.Exception = new ObjectDisposedException(nameof(AsyncReader));
             _thread.Join();
         }
     }

@@ -24,9 +24,8 @@ namespace PatchUtils.Core.Utilities
             EnsureCapacity(candidate);
             if (candidate < 3)
             {
-                // Returns true for 1 and 2, so 1 is treated as prime. Below can therefore return 1
-                // for a tiny size.
-                return (candidate != 0);
+                // Of the numbers below 3, only 2 is prime.
+                return (candidate == 2);
             }
 
             if (candidate % 2 == 0)
