@@ -1,8 +1,10 @@
+using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using Microsoft.CSharp;
 using Mono.Data.Sqlite;
 using PatchManager.Core;
 using PatchManager.Core.DbUpdater;
@@ -26,7 +28,10 @@ namespace Tests
             {
                 new SerializedDbCommand { CommandText = "INSERT INTO [Steps] ([Name]) VALUES (@Name)", Params = new List<SerializedDbParam> { new SerializedDbParam("Name", "binary") } }
             }, new Packages.OldTypeNameBinder());
-            File.Copy(Path.Combine(TestHelper.BuildOutput(Path.Combine("stubs", "ArtZvit")), "ArtZvit.exe"), Path.Combine(userUpdates, "3_tool.exe"));
+            // A tool that writes more output than a pipe holds.
+            var tool = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { GenerateExecutable = true, OutputAssembly = Path.Combine(userUpdates, "3_tool.exe") },
+                "class Tool { static void Main() { System.Console.Write(new string('x', 1 << 20)); } }");
+            Assert.Empty(tool.Errors);
             File.WriteAllText(Path.Combine(userUpdates, "10_last.sql"), "INSERT INTO [Steps] ([Name]) VALUES ('script');");
             File.WriteAllText(Path.Combine(userUpdates, "readme.txt"), "not an update");
             using (var archive = ZipFile.Open(Path.Combine(userUpdates, "more.zip"), ZipArchiveMode.Create))

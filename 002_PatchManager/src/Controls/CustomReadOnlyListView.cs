@@ -31,6 +31,20 @@ namespace PatchManager.Controls
         protected override void OnMouseDoubleClick(MouseEventArgs e) { _userClicked = true; }
         protected override void OnDoubleClick(System.EventArgs e) { _userClicked = true; }
 
+        /// <summary>
+        /// A pressed key marks the check change it may cause (the space bar toggles an item)
+        /// before the list handles the key; releasing the key or the mouse button ends the input,
+        /// so a later change made by code is kept.
+        /// </summary>
+        public override bool PreProcessMessage(ref Message msg)
+        {
+            //WM_KEYDOWN
+            if (msg.Msg == 0x0100) _userClicked = true;
+            return base.PreProcessMessage(ref msg);
+        }
+        protected override void OnKeyUp(KeyEventArgs e) { _userClicked = false; base.OnKeyUp(e); }
+        protected override void OnMouseUp(MouseEventArgs e) { _userClicked = false; base.OnMouseUp(e); }
+
         //when selection changes, set selected to false.
         //otherwise, items show being selected and unselected
         //when mouse is clicked on them.
@@ -43,8 +57,8 @@ namespace PatchManager.Controls
         }
 
         /// <summary>
-        /// The flag marks a check change that followed mouse input; only one change is cancelled
-        /// per input, because the flag is reset here.
+        /// The flag marks a check change that followed mouse or key input; only one change is
+        /// cancelled per input, because the flag is reset here.
         /// </summary>
         protected override void OnItemCheck(ItemCheckEventArgs e)
         {

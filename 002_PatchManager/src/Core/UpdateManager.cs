@@ -399,16 +399,17 @@ namespace PatchManager.Core
         /// <param name="startApplicationPath">Полный путь к запускаемому процессу</param>
         private static void StartProcess(string startApplicationPath)
         {
-            // When the path has no directory part, the working directory is an empty string.
+            // When the path has no directory part, the working directory is an empty string. The
+            // output is not redirected: nothing would read it once this process has exited.
             var startInfo = new ProcessStartInfo(startApplicationPath)
             {
                 WorkingDirectory = Path.GetDirectoryName(startApplicationPath) ?? string.Empty,
                 UseShellExecute = false,
-                RedirectStandardOutput = true,
+                RedirectStandardOutput = false,
                 WindowStyle = ProcessWindowStyle.Hidden
             };
 
-            Process.Start(startInfo);
+            Process.Start(startInfo)?.Dispose();
         }
 
         /// <summary>

@@ -148,15 +148,17 @@ namespace PatchManager.Core
                                            RedirectStandardOutput = true,
                                        };
 
-            Process process = Process.Start(processStartInfo);
-            // Standard output is read to the end before waiting for exit; waiting first could
-            // block if the tool fills the redirected output buffer.
-            process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-
-            if (process.HasExited && (process.ExitCode != 0))
+            using (Process process = Process.Start(processStartInfo))
             {
-                return process.ExitCode;
+                // Standard output is read to the end before waiting for exit; waiting first could
+                // block if the tool fills the redirected output buffer.
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+
+                if (process.HasExited && (process.ExitCode != 0))
+                {
+                    return process.ExitCode;
+                }
             }
 
             return 0;
@@ -411,13 +413,14 @@ namespace PatchManager.Core
                     {
                         throw new LogicException(ResultCode.UpdatesDirectoryNotSpecified);
                     }
-                    _updatesDirectoryPath = Path.Combine(CurrentDirectory, ConfigSection.UpdatesDirectoryPath);
-                    if (!Directory.Exists(_updatesDirectoryPath))
+                    var updatesDirectoryPath = Path.Combine(CurrentDirectory, ConfigSection.UpdatesDirectoryPath);
+                    if (!Directory.Exists(updatesDirectoryPath))
                     {
                         throw new LogicException(ResultCode.UpdatesDirectoryNotFound, string.Format(
                                                                                             "Не знайдено папку з файлами оновлень \"{0}\".",
-                                                                                            _updatesDirectoryPath));
+                                                                                            updatesDirectoryPath));
                     }
+                    _updatesDirectoryPath = updatesDirectoryPath;
                 }
                 return _updatesDirectoryPath;
             }

@@ -37,12 +37,17 @@ namespace PatchManager.Core.DbUpdater
                     UseShellExecute = false,
                     RedirectStandardOutput = true
                 };
-                var process = Process.Start(processStart);
-                process.WaitForExit();
-                if (!process.HasExited)
-                    return;
-                if (process.ExitCode != 0)
-                    throw new LogicException(string.Format("Помилка при оновленні бази даних \"{0}\" за допомогою допоміжної утиліти: \"{1}\".", _databasePath, updateInfo.UpdateFilePath));
+                using (var process = Process.Start(processStart))
+                {
+                    // The output is read to its end first, so a tool that fills the pipe does not
+                    // block before it exits.
+                    process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                    if (!process.HasExited)
+                        return;
+                    if (process.ExitCode != 0)
+                        throw new LogicException(string.Format("Помилка при оновленні бази даних \"{0}\" за допомогою допоміжної утиліти: \"{1}\".", _databasePath, updateInfo.UpdateFilePath));
+                }
             }
         }
 

@@ -228,9 +228,9 @@ namespace PatchManager.Core.DbUpdater.SerializationContainers
 				case SyncronizeAction.Insert:
 					return GetInsertCommandText(tableName, actionParams);
 				case SyncronizeAction.Update:
-					// Updates always filter on a column named "Id" equal to RecordId, regardless
-					// of the table's key fields. If RecordId is null, no row matches.
-					return GetUpdateCommandText(tableName, actionParams, new List<SerializedDbParam> { new SerializedDbParam("Id", RecordId) });
+					// Updates filter on the identity parameters, the ones that GetDbCommand adds
+					// after the action parameters.
+					return GetUpdateCommandText(tableName, actionParams, whereParams);
 				case SyncronizeAction.Delete:
 					return GetDeleteCommandText(tableName, whereParams);
 				default:

@@ -104,7 +104,7 @@ namespace PatchManager.Core.DbUpdater.SerializationContainers
                     checkDbVersionCommand.Transaction = transaction;
 
                 var currentVersion = checkDbVersionCommand.ExecuteScalar();
-                var validDatabase = neededDatabaseVersions.Any(neededDatabaseVersion => String.CompareOrdinal((String)currentVersion, neededDatabaseVersion) == 0);
+                var validDatabase = neededDatabaseVersions.Any(neededDatabaseVersion => String.CompareOrdinal(currentVersion as String, neededDatabaseVersion) == 0);
 
                 if (currentVersion is DBNull || !validDatabase)
                     throw new NotSupportedException(String.Format("Даний пакет може бути застосовано тільки до БД версії(й) '{0}', поточна версія БД: '{1}'",
