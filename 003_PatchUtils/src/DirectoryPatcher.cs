@@ -372,6 +372,15 @@ namespace PatchUtils
 			}
 		}
 
+		/// <summary>
+		/// The full path of a folder without a trailing separator, so folder paths may be given
+		/// with or without one.
+		/// </summary>
+		private static string GetFullDirectoryPath(string directory)
+		{
+			return new DirectoryInfo(directory).FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+		}
+
 		private static string GetFileNameWithoutExtention(string fileName, string extention)
 		{
 			return fileName.Substring(0, fileName.Length - extention.Length);
@@ -391,10 +400,9 @@ namespace PatchUtils
 		{
 			try
 			{
-				// Trailing separators are trimmed, so folder paths may be given with or without one.
-				_newVersionDir = new DirectoryInfo(newVersionDir).FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-				_previousVersionDir = new DirectoryInfo(previousVersionDir).FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-				_patchDir = new DirectoryInfo(patchDir).FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+				_newVersionDir = GetFullDirectoryPath(newVersionDir);
+				_previousVersionDir = GetFullDirectoryPath(previousVersionDir);
+				_patchDir = GetFullDirectoryPath(patchDir);
 				_diffCallback = diffCallback;
 
 				FileScanner scanner = new FileScanner();
@@ -416,8 +424,8 @@ namespace PatchUtils
 		public void ApplyPatchPackage(string previousVersionDir, string patchDir)
 		{
 			FileScanner scanner = new FileScanner();
-			_previousVersionDir = new DirectoryInfo(previousVersionDir).FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-			_patchDir = new DirectoryInfo(patchDir).FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+			_previousVersionDir = GetFullDirectoryPath(previousVersionDir);
+			_patchDir = GetFullDirectoryPath(patchDir);
 			scanner.Start(_patchDir, ApplyFilePatch);
 		}
 

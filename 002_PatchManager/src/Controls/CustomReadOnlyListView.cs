@@ -22,7 +22,7 @@ namespace PatchManager.Controls
         }
 
         /// <summary>
-        /// Every mouse handler only sets the flag and skips the base call, so Click and MouseClick
+        /// These mouse handlers only set the flag and skip the base call, so Click and MouseClick
         /// events are never raised to subscribers.
         /// </summary>
         protected override void OnMouseClick(MouseEventArgs e) { _userClicked = true; }
