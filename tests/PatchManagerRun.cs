@@ -16,7 +16,7 @@ namespace Tests
 
         public PatchManagerRun()
         {
-            TestHelper.CopyDirectory(TestHelper.BuildOutput("002_PatchManager"), PackageDirectory);
+            TestHelper.CopyDirectory(TestHelper.BuildOutput("PatchManager"), PackageDirectory);
             var script = Path.Combine(TestHelper.RepositoryDirectory, "stubs", "ArtZvit", "make-demo-install.py");
             var exe = Path.Combine(TestHelper.BuildOutput(Path.Combine("stubs", "ArtZvit")), "ArtZvit.exe");
             Assert.Equal(0, TestHelper.Run("python3", string.Format("\"{0}\" \"{1}\" \"{2}\" --exe \"{3}\" --config \"{4}\"",

@@ -6,7 +6,7 @@ make-demo-install.py <install dir> <app data dir> [--exe ArtZvit.exe] [--config 
 - the install folder with ArtZvit.exe (the stand-in's build output unless --exe names another)
   and an empty plugin folder, as the config's pluginInstallDirectory names it;
 - the registry value HKLM\\Software\\MELVOLIA\\ArtZvit InstallPath, where Mono keeps it (root);
-- the user and meta databases, made from 002_PatchManager/Schema, at the config's
+- the user and meta databases, made from PatchManager/Schema, at the config's
   databaseFilePath under the app data folder (AZAPPDATA of the PatchManager runs), with their
   [System] version.
 """
@@ -23,7 +23,7 @@ parser = argparse.ArgumentParser()
 parser.add_argument("install_dir")
 parser.add_argument("app_data_dir")
 parser.add_argument("--exe", default=os.path.join(HERE, "bin", "Debug", "net48", "ArtZvit.exe"))
-parser.add_argument("--config", default=os.path.join(REPO, "002_PatchManager", "App.config"))
+parser.add_argument("--config", default=os.path.join(REPO, "PatchManager", "App.config"))
 parser.add_argument("--db-version", default="1.0")
 args = parser.parse_args()
 install_dir = os.path.abspath(args.install_dir)
@@ -42,7 +42,7 @@ for section, schema in SCHEMAS.items():
     os.makedirs(os.path.dirname(database), exist_ok=True)
     if os.path.exists(database):
         os.remove(database)
-    with sqlite3.connect(database) as connection, open(os.path.join(REPO, "002_PatchManager", "Schema", schema)) as sql:
+    with sqlite3.connect(database) as connection, open(os.path.join(REPO, "PatchManager", "Schema", schema)) as sql:
         connection.executescript(sql.read())
         connection.execute("INSERT INTO [System] ([Version]) VALUES (?)", (args.db_version,))
     connection.close()
