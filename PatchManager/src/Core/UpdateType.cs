@@ -1,0 +1,10 @@
+namespace PatchManager.Core
+{
+    public enum UpdateType
+    {
+        None,
+        Application,
+        Database,
+        Dual
+    }
+}
