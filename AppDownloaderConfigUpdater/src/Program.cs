@@ -15,7 +15,7 @@ namespace AppDownloaderConfigUpdater
         private const int AppDownloaderConfigFileArgsIndex = 1;
 
         [Conditional("DEBUG")]
-        private static void WaitInDebudMode()
+        private static void WaitInDebugMode()
         {
             MessageBox.Show("Press [OK] to continue DEBUG of <AppDownloaderConfigUpdater.exe>", "DEBUG Mode", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }

@@ -50,10 +50,10 @@ namespace PatchManager
 
             Program.s_updateManager.BeginApplyPatch += UpdateManager_BeginApplyPatch;
             Program.s_updateManager.EndApplyPatch += UpdateManager_EndApplyPatch;
-            Program.s_updateManager.LogicErrorOccured += (sender, e) => Program.LogExceptionInConsoleMode(e.Parameter);
-            Program.s_updateManager.UnhandledErrorOccured += (sender, e) => Program.LogExceptionInConsoleMode(e.Parameter);
-            Program.s_updateManager.RollbackUpdateErrorOccured += (sender, e) => Program.LogExceptionInConsoleMode(e.Parameter);
-            Program.s_updateManager.LogicWarningOccured += (sender, e) => Program.LogWarningInConsoleMode(e.Parameter);
+            Program.s_updateManager.LogicErrorOccured += (sender, e) => Program.LogException(e.Parameter);
+            Program.s_updateManager.UnhandledErrorOccured += (sender, e) => Program.LogException(e.Parameter);
+            Program.s_updateManager.RollbackUpdateErrorOccured += (sender, e) => Program.LogException(e.Parameter);
+            Program.s_updateManager.LogicWarningOccured += (sender, e) => Program.LogWarning(e.Parameter);
         }
 
         /// <summary>

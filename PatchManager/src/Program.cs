@@ -127,13 +127,13 @@ namespace PatchManager
             var commandLineArray = Environment.GetCommandLineArgs();
             if (commandLineArray.Length > 1)
             {
-                var indexFileInstallationAgrs = Array.IndexOf(commandLineArray.Select(f => f.ToUpper()).ToArray(), FromFileInstallationCommandLineKey.ToUpper());
+                var indexFileInstallationArgs = Array.IndexOf(commandLineArray.Select(f => f.ToUpper()).ToArray(), FromFileInstallationCommandLineKey.ToUpper());
                 // Index 0 is the executable, so a key found there is not treated as the flag.
-                if (indexFileInstallationAgrs > 0)
+                if (indexFileInstallationArgs > 0)
                 {
                     // Throws when "/FILE" is the last argument, because there is no value after
                     // it.
-                    return commandLineArray[indexFileInstallationAgrs + 1];
+                    return commandLineArray[indexFileInstallationArgs + 1];
                 }
             }
             // Reached only when the key matched at index 0; an empty path, unlike null, still
@@ -168,7 +168,7 @@ namespace PatchManager
             }
             catch (Exception ex)
             {
-                LogExceptionInConsoleMode(ex);
+                LogException(ex);
                 WriteExceptionMessageToStdErr(ex);
                 Environment.Exit((int)ResultCode.UnknownError);
             }
@@ -192,7 +192,7 @@ namespace PatchManager
         /// Compiled out of release builds; it is not called anywhere in this file.
         /// </summary>
         [Conditional("DEBUG")]
-        private static void WaitInDebudMode()
+        private static void WaitInDebugMode()
         {
             if (MessageBox.Show("Подключить отладчик?", "DEBUG Mode", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) != DialogResult.OK)
             {
@@ -220,10 +220,10 @@ namespace PatchManager
                 return;
             }
             // Lazily evaluated, so each WaitForExit runs only as the loop reaches it.
-            var isProccessExitedArray = processes.Select(process => process.WaitForExit(AppDownloaderWaitDelay));
-            foreach (var isProccessExited in isProccessExitedArray)
+            var isProcessExitedArray = processes.Select(process => process.WaitForExit(AppDownloaderWaitDelay));
+            foreach (var isProcessExited in isProcessExitedArray)
             {
-                if (!isProccessExited)
+                if (!isProcessExited)
                 {
                     return;
                 }
@@ -250,9 +250,9 @@ namespace PatchManager
         }
 
         /// <summary>
-        /// Despite the name it is not limited to console mode; the subfolder follows IsConsoleMode.
+        /// Used in both modes; the subfolder follows IsConsoleMode.
         /// </summary>
-        public static void LogWarningInConsoleMode(string warningMessage)
+        public static void LogWarning(string warningMessage)
         {
             try
             {
@@ -274,7 +274,7 @@ namespace PatchManager
             }
         }
 
-        public static void LogExceptionInConsoleMode(Exception exception)
+        public static void LogException(Exception exception)
         {
             try
             {
@@ -370,17 +370,17 @@ namespace PatchManager
 
         static void UpdateManager_UnhandledErrorOccured(object sender, ParameterEventArgs<Exception> e)
         {
-            LogExceptionInConsoleMode(e.Parameter);
+            LogException(e.Parameter);
         }
 
         static void UpdateManager_LogicErrorOccured(object sender, ParameterEventArgs<LogicException> e)
         {
-            LogExceptionInConsoleMode(e.Parameter);
+            LogException(e.Parameter);
         }
 
         static void UpdateManager_RollbackUpdateErrorOccured(object sender, ParameterEventArgs<LogicException> e)
         {
-            LogExceptionInConsoleMode(e.Parameter);
+            LogException(e.Parameter);
         }
 
         static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)

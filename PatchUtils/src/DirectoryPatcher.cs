@@ -132,12 +132,12 @@ namespace PatchUtils
 		{
 			try
 			{
-				string deledFilesFullName = Path.Combine(_patchDir, DeleteListFileName);
+				string deletedFilesFullName = Path.Combine(_patchDir, DeleteListFileName);
 				List<string> previousFileList = GetFilesAndSubdirectories(_previousVersionDir);
 				MakeShortenFileNames(previousFileList, _previousVersionDir);
 				List<string> newFileList = GetFilesAndSubdirectories(_newVersionDir);
 				MakeShortenFileNames(newFileList, _newVersionDir);
-				using (XmlTextWriter xmlTextWriter = new XmlTextWriter(deledFilesFullName, null))
+				using (XmlTextWriter xmlTextWriter = new XmlTextWriter(deletedFilesFullName, null))
 				{
 					xmlTextWriter.Formatting = Formatting.Indented;
 					xmlTextWriter.WriteStartDocument();

@@ -73,9 +73,6 @@ namespace PatchManager.Core
             // replacer below needs both file paths before any updater exists.
             Configurations.DatabaseUpdateSection metaDbUpdateSection = Configuration.UpdateSectionFactory.GetUpdateSection<Configurations.DatabaseUpdateSection>(
                 UpdateManager.QuabeNixMetaDatabaseUpdateSection);
-            // The user-database section is handed to the updater stored in metaDbUpdater, and the
-            // meta-database section to reportTemplateUpdater; the variable names do not follow the
-            // sections.
             Configurations.DatabaseUpdateSection userDbUpdateSection = Configuration.UpdateSectionFactory.GetUpdateSection<Configurations.DatabaseUpdateSection>(
                 UpdateManager.QuabeNixUserDatabaseUpdateSection);
 
@@ -108,7 +105,7 @@ namespace PatchManager.Core
                         break;
                 }
                 
-                DbUpdater.DbUpdater metaDbUpdater = null;
+                DbUpdater.DbUpdater userDbUpdater = null;
                 // The database updater is created for All and DatabasesOnly only; ReportTemplates
                 // and Plugins leave it null.
                 switch (mode)
@@ -116,7 +113,7 @@ namespace PatchManager.Core
                     case UpdateMode.ReportTemplates: break;
                     case UpdateMode.Plugins: break;
                     default:
-                        metaDbUpdater = new DbUpdater.DbUpdater(userDbUpdateSection, jetQueryMacroReplacer); // создаем metaDbUpdater
+                        userDbUpdater = new DbUpdater.DbUpdater(userDbUpdateSection, jetQueryMacroReplacer); // создаем userDbUpdater
                         break; // обновляем БД
                 }
 
@@ -147,9 +144,9 @@ namespace PatchManager.Core
                     case UpdateMode.Plugins: break;
                     default:
                         // Подписываемся на события обновления бд
-                        metaDbUpdater.BeginApplyPatch += Updater_BeginApplyPatch;
-                        metaDbUpdater.EndApplyPatch += Updater_EndApplyPatch;
-                        metaDbUpdater.LogicWarningOccured += Updater_LogicWarningOccured;
+                        userDbUpdater.BeginApplyPatch += Updater_BeginApplyPatch;
+                        userDbUpdater.EndApplyPatch += Updater_EndApplyPatch;
+                        userDbUpdater.LogicWarningOccured += Updater_LogicWarningOccured;
                         break;
                 }
 
@@ -188,7 +185,7 @@ namespace PatchManager.Core
                             // there; for example 3 app, 2 database and 4 template patches give 9.
                             count =
                                 (mode == UpdateMode.DatabasesOnly ? 0 : appUpdater.GetTotalUpdatesCount()) +
-                                metaDbUpdater.GetTotalUpdatesCount() +
+                                userDbUpdater.GetTotalUpdatesCount() +
                                 reportTemplateUpdater.GetTotalUpdatesCount();
                             break;
                     }
@@ -207,7 +204,7 @@ namespace PatchManager.Core
                         case UpdateMode.ReportTemplates: break;
                         case UpdateMode.Plugins: break;
                         default:
-                            metaDbUpdater.BeginUpdate();
+                            userDbUpdater.BeginUpdate();
                             break;
                     }
                     if(mode!=UpdateMode.Plugins)//обновление шаблонов тоже нам не нужно в данном случае
@@ -227,7 +224,7 @@ namespace PatchManager.Core
                         case UpdateMode.ReportTemplates: break;
                         case UpdateMode.Plugins: break;
                         default:
-                            metaDbUpdater.CommitUpdate();
+                            userDbUpdater.CommitUpdate();
                             break;
                     }
                     //обновление шаблонов тоже нам не нужно в данном случае
@@ -269,9 +266,9 @@ namespace PatchManager.Core
                         {
                             appUpdater.RollbackUpdate();
                         }
-                        if (metaDbUpdater != null)
+                        if (userDbUpdater != null)
                         {
-                            metaDbUpdater.RollbackUpdate();
+                            userDbUpdater.RollbackUpdate();
                         }
                         if (reportTemplateUpdater != null)
                         {

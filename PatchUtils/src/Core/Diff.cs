@@ -9,9 +9,9 @@ namespace PatchUtils.Core
         /// The destination is read on its own thread and the patch is written on another, while
         /// this thread computes the delta. The using blocks join both threads on exit.
         /// </summary>
-        public static void DiffFile(string sourseFile, string destinationFile, string patchFile, IDiffCallback progress)
+        public static void DiffFile(string sourceFile, string destinationFile, string patchFile, IDiffCallback progress)
         {
-            using (var sourceStream = IoHelper.OpenRead(sourseFile, Config.SourceBufferSize))
+            using (var sourceStream = IoHelper.OpenRead(sourceFile, Config.SourceBufferSize))
             {
                 using (var writer = new DiffWriter(patchFile))
                 {

@@ -54,8 +54,8 @@ namespace PatchManager.Core.DbUpdater
         private static IEnumerable<String> GetScripts(UpdateInfo updateInfo, IJetQueryMacroReplacer jetQueryMacroReplacer)
         {
             var scripts = GetStringFromUTFFileData(updateInfo);
-            var macrasReplaced = jetQueryMacroReplacer.ReplaceMacro(scripts);
-            return (macrasReplaced).Replace(";\r\n", ";~~~~~").Replace(";\n", ";~~~~~").Split(new[] { "~~~~~", "\r\n\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            var macrosReplaced = jetQueryMacroReplacer.ReplaceMacro(scripts);
+            return (macrosReplaced).Replace(";\r\n", ";~~~~~").Replace(";\n", ";~~~~~").Split(new[] { "~~~~~", "\r\n\r\n" }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         private static string GetStringFromUTFFileData(UpdateInfo updateInfo)
@@ -282,10 +282,10 @@ namespace PatchManager.Core.DbUpdater
             }
         }
 
-        private static byte[] GetHash(UpdateInfo binaryUpdatePath)
+        private static byte[] GetHash(UpdateInfo update)
         {
             var sha1CryptoService = new SHA1CryptoServiceProvider();
-            return sha1CryptoService.ComputeHash(binaryUpdatePath.UpdateFileData);
+            return sha1CryptoService.ComputeHash(update.UpdateFileData);
         }
     }
 }

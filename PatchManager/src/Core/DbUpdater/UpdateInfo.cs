@@ -12,9 +12,9 @@ namespace PatchManager.Core.DbUpdater
         public abstract byte[] UpdateFileData { get; }
         public DbUpdateType DbUpdateType
         {
-            get { return DbUpdateFileExtensionsHelper.GetUpdateTypeByFileInfo(UpdateFileExtesion); }
+            get { return DbUpdateFileExtensionsHelper.GetUpdateTypeByFileInfo(UpdateFileExtension); }
         }
-        public string UpdateFileExtesion
+        public string UpdateFileExtension
         {
             get { return Path.GetExtension(UpdateFilePath); }
         }

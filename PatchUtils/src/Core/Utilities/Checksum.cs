@@ -11,13 +11,13 @@ namespace PatchUtils.Core.Utilities
         public uint High { get; private set; }
         public uint Low { get; private set; }
 
-        public void Generate(byte[] buf, int offest)
+        public void Generate(byte[] buf, int offset)
         {
             High = 0;
             Low = 0;
             for (var i = 0; i < Config.ChecksumBlockSize; i++)
             {
-                Low += _singleHash[buf[i+offest]];
+                Low += _singleHash[buf[i+offset]];
                 High += Low;
             }
         }

@@ -15,11 +15,11 @@ namespace PatchManager.Configuration.ConfigurationSections.UpdateActionsSection
         /// The empty property collection means the collection element declares no attributes of its
         /// own.
         /// </summary>
-        private static readonly ConfigurationPropertyCollection _files;
+        private static readonly ConfigurationPropertyCollection _properties;
 
         static UpdateActionCollectionSection()
         {
-            _files = new ConfigurationPropertyCollection();
+            _properties = new ConfigurationPropertyCollection();
         }
 
         public UpdateActionSection this[int index]
@@ -46,7 +46,7 @@ namespace PatchManager.Configuration.ConfigurationSections.UpdateActionsSection
         {
             get
             {
-                return _files;
+                return _properties;
             }
         }
 

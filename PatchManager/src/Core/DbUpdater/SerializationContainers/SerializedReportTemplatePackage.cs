@@ -115,13 +115,13 @@ namespace PatchManager.Core.DbUpdater.SerializationContainers
 
         private void ExecuteSyncronizeOtherTablesPackage(IDbConnection connection, IDbTransaction transaction)
         {
-            var allTempales = Commands.FindAll(cmd => cmd.Action == SyncronizeAction.Unknown);
+            var syncCmds = Commands.FindAll(cmd => cmd.Action == SyncronizeAction.Unknown);
             var deleteCmds = Commands.FindAll(cmd => cmd.Action == SyncronizeAction.Delete);
-            AnalyzeCommandsActions(allTempales, connection, transaction);
+            AnalyzeCommandsActions(syncCmds, connection, transaction);
 
-            var infsertOrUpdateCmds = allTempales.FindAll(c => c.Action == SyncronizeAction.Insert || c.Action == SyncronizeAction.Update);
+            var insertOrUpdateCmds = syncCmds.FindAll(c => c.Action == SyncronizeAction.Insert || c.Action == SyncronizeAction.Update);
 
-            ExecuteInsertOrUpdateCommands(connection, transaction, infsertOrUpdateCmds);
+            ExecuteInsertOrUpdateCommands(connection, transaction, insertOrUpdateCmds);
             ExecuteDeleteOtherTablesCommands(connection, transaction, deleteCmds);
         }
 
@@ -134,9 +134,9 @@ namespace PatchManager.Core.DbUpdater.SerializationContainers
         private void ExecuteDeletePackageCommands(IDbConnection connection, IDbTransaction transaction)
         {
             var commands = SerializedDbCommandBuildersHelper.GetDeleteTemplateCommands(TemplateName, MaxDatabaseVersion);
-            foreach (var tableAndCommandPair in commands)
+            foreach (var commandText in commands)
             {
-                using (var command = SerializedDbCommandBuilder.GetDbCommand(connection, tableAndCommandPair))
+                using (var command = SerializedDbCommandBuilder.GetDbCommand(connection, commandText))
                 {
                     command.Transaction = transaction;
                     command.Parameters.Add(new SerializedDbParam("TemplateName", TemplateName).ConvertToDbParam(command));
@@ -148,7 +148,7 @@ namespace PatchManager.Core.DbUpdater.SerializationContainers
         private List<SerializedDbCommandBuilder> ExecuteSyncronizeCommands(IDbConnection connection, IDbTransaction transaction)
         {
             List<SerializedDbCommandBuilder> deleteCommands = new List<SerializedDbCommandBuilder>();
-            foreach (var actionsWithRecordsIdenity in
+            foreach (var actionsWithRecordsIdentity in
                 SerializedDbCommandBuildersHelper.GetTables()
                     .Select(tableName => new
                                              {
@@ -157,7 +157,7 @@ namespace PatchManager.Core.DbUpdater.SerializationContainers
                                              })
                     .Select(a => GetSyncronizeActions(a.sCommands, connection, transaction, a.tableName)))
             {
-                foreach (var action in actionsWithRecordsIdenity.FindAll(action => action.Action == SyncronizeAction.Insert || action.Action == SyncronizeAction.Update))
+                foreach (var action in actionsWithRecordsIdentity.FindAll(action => action.Action == SyncronizeAction.Insert || action.Action == SyncronizeAction.Update))
                 {
                     using (var command = action.GetDbCommand(connection))
                     {
@@ -165,7 +165,7 @@ namespace PatchManager.Core.DbUpdater.SerializationContainers
                         command.ExecuteNonQuery();
                     }
                 }
-                deleteCommands.AddRange(actionsWithRecordsIdenity.FindAll(action => action.Action == SyncronizeAction.Delete));
+                deleteCommands.AddRange(actionsWithRecordsIdentity.FindAll(action => action.Action == SyncronizeAction.Delete));
             }
             return deleteCommands;
         }
