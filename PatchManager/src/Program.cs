@@ -176,8 +176,7 @@ namespace PatchManager
 
         private static void WriteExceptionMessageToStdErr(Exception ex)
         {
-            var stdErr = Console.Error;
-            stdErr.WriteLine(ex.Message);
+            Console.Error.WriteLine(ex.Message);
         }
 
         private static Form GetMainForm()

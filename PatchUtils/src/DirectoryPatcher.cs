@@ -103,7 +103,7 @@ namespace PatchUtils
 						if (!Directory.Exists(patchDirectory)) Directory.CreateDirectory(patchDirectory);
 						// Files of 0x400 bytes or less on either side are shipped whole as .dp_new
 						// instead of as a binary diff.
-						if (!previousFile.Exists || previousFile.Length <= 0x400 || newFile.Length <= 0x400)
+						if (!previousFile.Exists || previousFile.Length <= MinFileSizeForPatch || newFile.Length <= MinFileSizeForPatch)
 						{
 							File.Copy(newFile.FullName, patchFullName + DirectoryPatcher.NewFileExtention, true);
 						}
@@ -114,7 +114,7 @@ namespace PatchUtils
 					}
 				}
 				if (_diffCallback != null)
-					_diffCallback.Message(String.Format("Creation OK!"));
+					_diffCallback.Message("Creation OK!");
 			}
 			catch (Exception exp)
 			{

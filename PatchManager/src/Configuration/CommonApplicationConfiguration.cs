@@ -60,13 +60,11 @@ namespace PatchManager.Configuration
 
             // The work and utilities placeholders use the process working directory, which may
             // differ from the assembly folder.
-            string actualPath = toolPathInConfig.Replace(WorkDirectoryKey, Directory.GetCurrentDirectory()).
+            return toolPathInConfig.Replace(WorkDirectoryKey, Directory.GetCurrentDirectory()).
                 Replace(InstallDirectoryKey, InstallDirectory).
                 Replace(UtilsDirectoryKey, Path.Combine(Directory.GetCurrentDirectory(), UtilitiesDirectoryPath)).
                 Replace(System32DirectoryKey, Environment.GetFolderPath(Environment.SpecialFolder.System)).
                 Replace(CommonDataDirectoryKey, EnvironmentExt.GetApplicationDataPath());
-
-            return actualPath;
         }
 
         /// <summary>

@@ -16,9 +16,7 @@ namespace PatchManager.Configuration
             System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(location);
             // A section missing from the file yields null; a section of another type makes the
             // cast throw.
-            var section = (T)config.GetSection(sectionName);
-
-            return section;
+            return (T)config.GetSection(sectionName);
         }
     }
 }

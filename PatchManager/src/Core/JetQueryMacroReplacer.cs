@@ -22,10 +22,9 @@ namespace PatchManager.Core
         {
             // Replacements run one after another, each on the result of the previous one. Macro
             // keys are case-sensitive, and every occurrence is replaced.
-            var result = _replacements.Aggregate(
+            return _replacements.Aggregate(
                 query,
                 (current, replacement) => current.Replace(replacement.Key, replacement.Value));
-            return result;
         }
     }
 }

@@ -329,8 +329,7 @@ namespace PatchManager.Core
             string metaDbPath = Path.Combine(applicationDataPath, metaDbUpdateSection.DatabaseFilePath);
             string userDbPath = Path.Combine(applicationDataPath, userDbUpdateSection.DatabaseFilePath);
 
-            var jetQueryMacroReplacer = new JetQueryMacroReplacer(metaDbPath, userDbPath);
-            return jetQueryMacroReplacer;
+            return new JetQueryMacroReplacer(metaDbPath, userDbPath);
         }
         
         /// <summary>

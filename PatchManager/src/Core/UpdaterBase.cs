@@ -249,9 +249,8 @@ namespace PatchManager.Core
         /// </summary>
         protected string GetUpdateShortFileName(string fileName)
         {
-            string subPath = Path.GetPathRoot(fileName) + ".." +
-                             Path.DirectorySeparatorChar + ConfigSection.UpdatesDirectoryPath + Path.DirectorySeparatorChar + Path.GetFileName(fileName);
-            return subPath;
+            return Path.GetPathRoot(fileName) + ".." +
+                   Path.DirectorySeparatorChar + ConfigSection.UpdatesDirectoryPath + Path.DirectorySeparatorChar + Path.GetFileName(fileName);
         }
 
         protected void DoLogicWarningOccured(string warningMessage)
@@ -269,8 +268,7 @@ namespace PatchManager.Core
             {
                 // Returns 0 without reading the updates folder when no update is needed, so a
                 // missing folder is not reported in that case.
-                int totalUpdatesCount = IsNeedUpdate() ? GetTotalUpdatesCountInternal(UpdatesDirectoryPath) : 0;
-                return totalUpdatesCount;
+                return IsNeedUpdate() ? GetTotalUpdatesCountInternal(UpdatesDirectoryPath) : 0;
             }
             catch (LogicException)
             {

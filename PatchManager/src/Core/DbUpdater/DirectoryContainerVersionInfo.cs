@@ -23,8 +23,7 @@ namespace PatchManager.Core.DbUpdater
 		{
 			// Only the directory's top level is searched, and only file names are kept.
 			var filePathes = Directory.GetFiles(Path);
-			var files = (from path in filePathes select System.IO.Path.GetFileName( path )).ToArray();
-			return files;
+			return (from path in filePathes select System.IO.Path.GetFileName( path )).ToArray();
 		}
 	}
 }

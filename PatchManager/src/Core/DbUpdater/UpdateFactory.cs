@@ -55,7 +55,7 @@ namespace PatchManager.Core.DbUpdater
         {
             var scripts = GetStringFromUTFFileData(updateInfo);
             var macrosReplaced = jetQueryMacroReplacer.ReplaceMacro(scripts);
-            return (macrosReplaced).Replace(";\r\n", ";~~~~~").Replace(";\n", ";~~~~~").Split(new[] { "~~~~~", "\r\n\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            return macrosReplaced.Replace(";\r\n", ";~~~~~").Replace(";\n", ";~~~~~").Split(new[] { "~~~~~", "\r\n\r\n" }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         private static string GetStringFromUTFFileData(UpdateInfo updateInfo)
